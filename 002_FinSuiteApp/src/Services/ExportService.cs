@@ -286,9 +286,11 @@ public static class ExportService
             )
         );
 
-        // Returns the tree as indented text; the Encoding registration in the static constructor
-        // is what lets the declared windows-1250 code page be obtained by name.
-        return doc.ToString();
+        // Returns the windows-1250 declaration and the tree as indented text, since ToString alone
+        // leaves the declaration out and a reader of the windows-1250 file would assume UTF-8; the
+        // Encoding registration in the static constructor is what lets the declared code page be
+        // obtained by name.
+        return doc.Declaration + Environment.NewLine + doc.ToString();
     }
 
     #endregion

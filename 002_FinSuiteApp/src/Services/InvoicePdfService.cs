@@ -337,7 +337,8 @@ public static class InvoicePdfService
             if (string.IsNullOrEmpty(iban)) return null;
 
             // These values fill an SPD payment string whose fields are separated by asterisks. ACC
-            // is the compact IBAN, AM is the total with two fractional digits, and CC is fixed to
+            // is the compact IBAN, AM is the total with two fractional digits after a decimal point
+            // (the invariant culture, since a Czech one would write a comma), and CC is fixed to
             // CZK. X-VS is the variable symbol, or empty when it is null, and MSG is "Faktura "
             // plus the invoice number.
             var amount = invoice.TotalWithVat;
@@ -345,7 +346,8 @@ public static class InvoicePdfService
             var msg    = "Faktura " + invoice.Number;
 
             // Formát SPD pro QRPlatba
-            var spdString = $"SPD*1.0*ACC:{iban}*AM:{amount:F2}*CC:CZK*X-VS:{vs}*MSG:{msg}*";
+            var spdString = string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                $"SPD*1.0*ACC:{iban}*AM:{amount:F2}*CC:CZK*X-VS:{vs}*MSG:{msg}*");
 
             using var generator = new QRCodeGenerator();
             // Error correction level M lets the code still be read if a moderate part of it is
