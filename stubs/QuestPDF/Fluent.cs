@@ -70,7 +70,8 @@ public sealed class PageDescriptor
         _ => value,
     };
 
-    /// <summary>One placed piece of content: what is drawn, how far down the page and how high.</summary>
+    /// <summary>A piece of the content that a page break may come before: what is drawn, the
+    /// space above it, and the table header that a new page repeats before it.</summary>
     private sealed record ContentPiece(Element Element, float SpacingBefore, TableRow? RepeatedHeader);
 
     /// <summary>The main column's items, with each table among them broken into its rows, so that
