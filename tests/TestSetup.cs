@@ -20,6 +20,9 @@ internal static class TestSetup
     internal static void Init()
     {
         var home = Path.Combine(Path.GetTempPath(), "finsuite-tests-" + Guid.NewGuid().ToString("N"));
+        // Documents is $HOME/Documents here, and GetFolderPath gives "" for a folder that doesn't
+        // exist, so it is made first.
+        Directory.CreateDirectory(Path.Combine(home, "Documents"));
         Environment.SetEnvironmentVariable("HOME", home);
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "FinSuite");
         Directory.CreateDirectory(dir);
