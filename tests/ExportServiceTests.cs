@@ -58,14 +58,14 @@ public class ExportServiceTests
         Assert.Equal("26007", details.Element(Isdoc + "VariableSymbol")!.Value);
 
         var nonPayer = XDocument.Parse(ExportService.ToIsdoc(ExportData(Invoice(), Company(false)))).Root!;
-        Assert.Equal("2", nonPayer.Element(Isdoc + "DocumentType")!.Value);
+        Assert.Equal("1", nonPayer.Element(Isdoc + "DocumentType")!.Value);
 
         var corrective = Invoice();
         corrective.IsCorrectiveInvoice = true;
         corrective.PaymentMethod = PaymentMethod.Cash;
         corrective.VariableSymbol = "";
         var credit = XDocument.Parse(ExportService.ToIsdoc(ExportData(corrective, Company(false)))).Root!;
-        Assert.Equal("5", credit.Element(Isdoc + "DocumentType")!.Value);
+        Assert.Equal("2", credit.Element(Isdoc + "DocumentType")!.Value);
         var cashDetails = credit.Descendants(Isdoc + "Details").Single();
         Assert.Null(cashDetails.Element(Isdoc + "ID"));
         Assert.Null(cashDetails.Element(Isdoc + "BankCode"));

@@ -8,7 +8,8 @@ using SkiaSharp;
 namespace FinSuite.Tests;
 
 /// <summary>The PDF job, through InvoicePdfService.Generate and the QuestPDF stand-in. The text is
-/// read back with pdftotext (poppler-utils, which .ci/run installs).</summary>
+/// read back with pdftotext, and the QR code from a page that pdftoppm renders (poppler-utils, which
+/// .ci/run installs).</summary>
 public class InvoicePdfServiceTests
 {
     private static Company Company(string? iban) => new()
@@ -52,6 +53,18 @@ public class InvoicePdfServiceTests
         return (Encoding.Latin1.GetString(File.ReadAllBytes(path)), text);
     }
 
+    /// <summary>Renders the first page with pdftoppm and reads the QR code on it with ZXing.</summary>
+    private static string? ReadQr(Invoice invoice, Company company)
+    {
+        var pdf = Path.Combine(Path.GetTempPath(), $"faktura-{Guid.NewGuid():N}.pdf");
+        InvoicePdfService.Generate(invoice, company, pdf);
+        using (var p = Process.Start("pdftoppm", ["-r", "200", "-png", "-singlefile", pdf, pdf])!) p.WaitForExit();
+        using var page = SKBitmap.Decode(pdf + ".png").Copy(SKColorType.Gray8);
+        var source = new ZXing.RGBLuminanceSource(page.Bytes, page.Width, page.Height,
+                                                  ZXing.RGBLuminanceSource.BitmapFormat.Gray8);
+        return new ZXing.BarcodeReaderGeneric { Options = { TryHarder = true } }.Decode(source)?.Text;
+    }
+
     private static int Images(string raw) => Regex.Matches(raw, @"/Subtype /Image").Count;
     private static int Pages(string text) => text.Split('\f', StringSplitOptions.RemoveEmptyEntries).Length;
 
@@ -71,6 +84,17 @@ public class InvoicePdfServiceTests
                      "Děkujeme za včasnou úhradu.", "Razítko / podpis", "Generováno aplikací FinSuite Desktop",
                  })
             Assert.Contains(part, text);
+
+        // On a Czech system the QR amount still has a decimal point, as the SPD format asks.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("cs-CZ");
+        try
+        {
+            Assert.Equal("SPD*1.0*ACC:CZ6508000000192000145399*AM:298.00*CC:CZK*X-VS:26007*MSG:Faktura FA26007*",
+                ReadQr(Invoice(Item("Řezba – dub", 200, 21), Item("Kniha", 50, 12)),
+                       Company("CZ65 0800 0000 1920 0014 5399")));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

@@ -574,9 +574,10 @@ public class Database
     {
         // Because the source comes from Open, it is this app's database file. The backup API
         // copies every page into dst and replaces whatever database dst held, and opening dst
-        // creates the file if it does not exist.
+        // creates the file if it does not exist. Without pooling, disposing dst closes the backup
+        // file, so it is not held open after this returns.
         using var src = Open();
-        using var dst = new SqliteConnection($"Data Source={destPath};");
+        using var dst = new SqliteConnection($"Data Source={destPath};Pooling=False;");
         dst.Open();
         src.BackupDatabase(dst);
     }

@@ -43,9 +43,9 @@ public static class ExportService
         // The tax point falls back to the issue date when no separate taxable supply date is set;
         // MoneyS3 and POHODA apply the same fallback.
         var taxDate = (inv.TaxableSupplyDate ?? inv.IssuedDate).ToString("yyyy-MM-dd");
-        // The corrective flag is checked first, so a corrective invoice gets "5" even from a
-        // non-payer; otherwise payer and non-payer map to "1" and "2".
-        var documentType = inv.IsCorrectiveInvoice ? "5" : (inv.IsVatPayer ? "1" : "2");
+        // A corrective invoice negates the original's lines, so it is a credit note ("2") from
+        // payer and non-payer alike; any other invoice is "1", the non-payer's included.
+        var documentType = inv.IsCorrectiveInvoice ? "2" : "1";
 
         // Yields one TaxSubtotal per distinct VatRate in ascending order; an invoice with no items
         // yields none, leaving TaxTotal with only its TaxAmount.

@@ -106,8 +106,8 @@ public partial class InvoiceDialog : Window
             ? Visibility.Visible : Visibility.Collapsed;
 
         // Clients load before the other fields; selecting the stored client fires
-        // ClientCombo_SelectionChanged, which refreshes the invoice's client snapshot from the
-        // current client record.
+        // ClientCombo_SelectionChanged, which refreshes a draft's client snapshot from the current
+        // client record and leaves that of an issued invoice as it was stored.
         LoadClients();
         PopulateFields();
         RecalcTotals();
@@ -176,7 +176,7 @@ public partial class InvoiceDialog : Window
     /// <summary>
     /// Joins the prefix, the last two digits of the current year and the company's next sequence
     /// padded to three digits, e.g. "FA", the year digits and 7 give "FA" + year + "007". The
-    /// sequence only advances when Save issues a new invoice.
+    /// sequence only advances when Save stores a new invoice, as a draft or issued.
     /// </summary>
     private string GenerateNumber()
     {
@@ -214,11 +214,13 @@ public partial class InvoiceDialog : Window
 
     /// <summary>
     /// Copies the client's details into the invoice so the document keeps them even if the client
-    /// record later changes.
+    /// record later changes. The selection made while the window loads leaves a non-draft's
+    /// snapshot alone.
     /// </summary>
     private void ClientCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (ClientCombo.SelectedItem is not Client client) return;
+        if (!IsLoaded && _invoice.Status != InvoiceStatus.Draft) return;
         _invoice.ClientId = client.Id;
         _invoice.ClientName = client.Name;
         _invoice.ClientIco = client.Ico;
@@ -388,11 +390,11 @@ public partial class InvoiceDialog : Window
         // number.
         Database.Instance.SaveInvoice(_invoice);
 
-        // Increment the counter only once, when the invoice is issued, not on a draft save.
-        if (status == InvoiceStatus.Issued && _isNew)
+        // Increment the counter only once, when a new invoice is first stored, draft or issued.
+        if (_isNew)
         {
-            // Advances only when a new invoice is issued in this dialog, so draft saves leave the
-            // next generated number unchanged.
+            // A stored draft already holds its number, so the next generated number moves past it
+            // and issuing the draft later does not advance it again.
             _company.NextInvoiceNumber++;
             Database.Instance.SaveCompany(_company);
         }
@@ -550,8 +552,9 @@ public partial class InvoiceDialog : Window
             "FinSuite", "Faktury");
         Directory.CreateDirectory(dir);
         // A fixed name per invoice number, so each send overwrites the previous PDF of the same
-        // invoice.
-        var pdfPath = Path.Combine(dir, $"Faktura_{saved.Number}.pdf");
+        // invoice. Characters a file name can't hold, such as the slash in "FA-12/007", become "_".
+        var pdfPath = Path.Combine(dir,
+            $"Faktura_{string.Join("_", saved.Number.Split(Path.GetInvalidFileNameChars()))}.pdf");
         try { InvoicePdfService.Generate(saved, _company, pdfPath); }
         catch (Exception ex)
         {
@@ -577,6 +580,8 @@ public partial class InvoiceDialog : Window
         {
             saved.EmailSentAt = DateTime.Now;
             Database.Instance.SaveInvoice(saved);
+            // The dialog's own copy gets it too, so a later save or mark paid keeps it.
+            _invoice.EmailSentAt = saved.EmailSentAt;
         }
 
         if (string.IsNullOrEmpty(saved.ClientEmail))

@@ -213,7 +213,8 @@ public partial class SettingsPage : System.Windows.Controls.Page
 
     private void RemoveLogo_Click(object sender, RoutedEventArgs e)
     {
-        if (_company == null) return;
+        // A company never saved has no logo to remove, and saving it here would store a blank one.
+        if (_company == null || _company.Id == 0) return;
         // Only the stored path is cleared and saved; the copied file stays in the media folder.
         _company.LogoPath = null;
         Database.Instance.SaveCompany(_company);
@@ -240,7 +241,7 @@ public partial class SettingsPage : System.Windows.Controls.Page
 
     private void RemoveStamp_Click(object sender, RoutedEventArgs e)
     {
-        if (_company == null) return;
+        if (_company == null || _company.Id == 0) return;
         // As with the logo, only the saved path is cleared.
         _company.StampPath = null;
         Database.Instance.SaveCompany(_company);
