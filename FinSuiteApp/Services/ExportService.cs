@@ -181,7 +181,7 @@ public static class ExportService
         // All three namespaces are declared on dataPack with the prefixes dat, inv and typ, so
         // nested elements use those prefixes instead of repeating xmlns attributes.
         XNamespace dat = "http://www.stormware.cz/schema/version_2/data.xsd";
-        XNamespace inv2 = "http://www.stormware.cz/schema/version_2/invoice.xsd";
+        XNamespace invNs = "http://www.stormware.cz/schema/version_2/invoice.xsd";
         XNamespace typ = "http://www.stormware.cz/schema/version_2/type.xsd";
 
         var taxDate = (inv.TaxableSupplyDate ?? inv.IssuedDate).ToString("yyyy-MM-dd");
@@ -217,28 +217,28 @@ public static class ExportService
                 new XAttribute("id", "FinSuite"),
                 new XAttribute("application", "FinSuite Desktop"),
                 new XAttribute(XNamespace.Xmlns + "dat", dat),
-                new XAttribute(XNamespace.Xmlns + "inv", inv2),
+                new XAttribute(XNamespace.Xmlns + "inv", invNs),
                 new XAttribute(XNamespace.Xmlns + "typ", typ),
                 new XElement(dat + "dataPackItem",
                     new XAttribute("id", inv.Number),
                     new XAttribute("version", "2.0"),
-                    new XElement(inv2 + "invoice",
+                    new XElement(invNs + "invoice",
                         new XAttribute("version", "2.0"),
-                        new XElement(inv2 + "invoiceHeader",
-                            new XElement(inv2 + "invoiceType", "issuedInvoice"),
-                            new XElement(inv2 + "number",
+                        new XElement(invNs + "invoiceHeader",
+                            new XElement(invNs + "invoiceType", "issuedInvoice"),
+                            new XElement(invNs + "number",
                                 new XElement(typ + "numberRequested", inv.Number)
                             ),
-                            new XElement(inv2 + "date", inv.IssuedDate.ToString("yyyy-MM-dd")),
-                            new XElement(inv2 + "dateDue", inv.DueDate.ToString("yyyy-MM-dd")),
-                            new XElement(inv2 + "dateTax", taxDate),
-                            new XElement(inv2 + "paymentType", paymentType),
-                            new XElement(inv2 + "accounting",
+                            new XElement(invNs + "date", inv.IssuedDate.ToString("yyyy-MM-dd")),
+                            new XElement(invNs + "dateDue", inv.DueDate.ToString("yyyy-MM-dd")),
+                            new XElement(invNs + "dateTax", taxDate),
+                            new XElement(invNs + "paymentType", paymentType),
+                            new XElement(invNs + "accounting",
                                 new XElement(typ + "ids", "3FV")
                             ),
                             inv.VariableSymbol != null
-                                ? new XElement(inv2 + "symVar", inv.VariableSymbol) : null,
-                            new XElement(inv2 + "partnerIdentity",
+                                ? new XElement(invNs + "symVar", inv.VariableSymbol) : null,
+                            new XElement(invNs + "partnerIdentity",
                                 new XElement(typ + "address",
                                     new XElement(typ + "company", inv.ClientName),
                                     new XElement(typ + "street", inv.ClientStreet),
@@ -251,16 +251,16 @@ public static class ExportService
                                 )
                             )
                         ),
-                        new XElement(inv2 + "invoiceDetail",
-                            inv.Items.Select(item => new XElement(inv2 + "invoiceItem",
-                                new XElement(inv2 + "text", item.Description),
-                                new XElement(inv2 + "quantity", F(item.Quantity)),
-                                new XElement(inv2 + "unit", item.Unit),
-                                new XElement(inv2 + "payVAT", "false"),
-                                new XElement(inv2 + "rateVAT",
+                        new XElement(invNs + "invoiceDetail",
+                            inv.Items.Select(item => new XElement(invNs + "invoiceItem",
+                                new XElement(invNs + "text", item.Description),
+                                new XElement(invNs + "quantity", F(item.Quantity)),
+                                new XElement(invNs + "unit", item.Unit),
+                                new XElement(invNs + "payVAT", "false"),
+                                new XElement(invNs + "rateVAT",
                                     item.VatRate == 12 ? "low" :
                                     item.VatRate == 21 ? "high" : "none"),
-                                new XElement(inv2 + "homeCurrency",
+                                new XElement(invNs + "homeCurrency",
                                     new XElement(typ + "unitPrice", F(item.UnitPrice)),
                                     new XElement(typ + "price", F(item.Quantity * item.UnitPrice)),
                                     item.VatRate > 0
@@ -269,8 +269,8 @@ public static class ExportService
                                 )
                             ))
                         ),
-                        new XElement(inv2 + "invoiceSummary",
-                            new XElement(inv2 + "homeCurrency",
+                        new XElement(invNs + "invoiceSummary",
+                            new XElement(invNs + "homeCurrency",
                                 new XElement(typ + "priceNone", F(noneSum)),
                                 new XElement(typ + "priceLow", F(lowSum)),
                                 new XElement(typ + "priceLowVAT", F(lowVat)),
