@@ -93,14 +93,14 @@ public partial class ClientDialog : Window
             Id        = _existing?.Id ?? 0,
             CompanyId = _companyId,
             Name      = NameInput.Text.Trim(),
-            Ico       = Nz(IcoInput.Text),
-            Dic       = Nz(DicInput.Text),
-            Email     = Nz(EmailInput.Text),
-            Phone     = Nz(PhoneInput.Text),
-            Street    = Nz(StreetInput.Text),
-            City      = Nz(CityInput.Text),
-            Zip       = Nz(ZipInput.Text),
-            Note      = Nz(NoteInput.Text)
+            Ico       = NullIfEmpty(IcoInput.Text),
+            Dic       = NullIfEmpty(DicInput.Text),
+            Email     = NullIfEmpty(EmailInput.Text),
+            Phone     = NullIfEmpty(PhoneInput.Text),
+            Street    = NullIfEmpty(StreetInput.Text),
+            City      = NullIfEmpty(CityInput.Text),
+            Zip       = NullIfEmpty(ZipInput.Text),
+            Note      = NullIfEmpty(NoteInput.Text)
         };
 
         Database.Instance.SaveClient(client);
@@ -126,5 +126,5 @@ public partial class ClientDialog : Window
     /// Whitespace-only input becomes null and anything else is trimmed, so " 12345 " is stored as
     /// "12345".
     /// </summary>
-    private static string? Nz(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    private static string? NullIfEmpty(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 }
