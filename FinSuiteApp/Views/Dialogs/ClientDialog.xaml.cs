@@ -21,7 +21,7 @@ public partial class ClientDialog : Window
     /// </summary>
     private readonly Client? _existing;
 
-    public ClientDialog(int companyId, FinSuite.App.Data.Models.Client? existing = null)
+    public ClientDialog(int companyId, Client? existing = null)
     {
         InitializeComponent();
         _companyId = companyId;
@@ -88,7 +88,7 @@ public partial class ClientDialog : Window
         }
 
         // A new object is built, so the client passed in stays unchanged; a new client gets Id 0.
-        var client = new FinSuite.App.Data.Models.Client
+        var client = new Client
         {
             Id        = _existing?.Id ?? 0,
             CompanyId = _companyId,

@@ -28,7 +28,7 @@ public partial class InvoicesPage : Page
     /// Invoices cached by the last Refresh, headers only; the filters, the year list and the delete
     /// warning read this list, while the status-changing handlers load the invoice with its items.
     /// </summary>
-    private List<FinSuite.App.Data.Models.Invoice> _all = new();
+    private List<Invoice> _all = new();
 
     public InvoicesPage()
     {
@@ -194,7 +194,7 @@ public partial class InvoicesPage : Page
         var statusSel = StatusFilterCombo.SelectedItem as string ?? "Všechny";
         var yearSel = YearFilterCombo.SelectedItem as string ?? "Všechny";
 
-        IEnumerable<FinSuite.App.Data.Models.Invoice> filtered = _all;
+        IEnumerable<Invoice> filtered = _all;
         // A match is a case-insensitive substring of either the invoice number or the client name.
         if (!string.IsNullOrEmpty(q))
             filtered = filtered.Where(i =>
@@ -254,7 +254,7 @@ public partial class InvoicesPage : Page
     /// Paid, issued and overdue invoices need a Yes answer before the editor opens; drafts and
     /// cancelled invoices open directly.
     /// </summary>
-    private void OpenEditorWithWarning(FinSuite.App.Data.Models.Invoice? inv)
+    private void OpenEditorWithWarning(Invoice? inv)
     {
         if (inv == null) return;
         if (inv.Status == InvoiceStatus.Paid)
@@ -334,7 +334,7 @@ public partial class InvoicesPage : Page
         if (company == null) return;
 
         // Create corrective invoice as a copy of the original with negated amounts
-        var corrective = new FinSuite.App.Data.Models.Invoice
+        var corrective = new Invoice
         {
             CompanyId = _companyId,
             ClientId = inv.ClientId,
@@ -355,7 +355,7 @@ public partial class InvoicesPage : Page
             OriginalInvoiceId = inv.Id,
             OriginalInvoiceNumber = inv.Number,
             Note = $"Opravná faktura k faktuře {inv.Number}",
-            Items = inv.Items.Select(i => new FinSuite.App.Data.Models.InvoiceItem
+            Items = inv.Items.Select(i => new InvoiceItem
             {
                 Description = i.Description,
                 Quantity = i.Quantity,
@@ -368,7 +368,7 @@ public partial class InvoicesPage : Page
         // The totals are recomputed from the negated prices. For example, quantity 2 at unit price
         // -100 with 21 % VAT gives -200 without VAT, -42 VAT and -242 with VAT.
         corrective.TotalWithoutVat = corrective.Items.Sum(i => i.Quantity * i.UnitPrice);
-        corrective.TotalVat = corrective.Items.Sum(i => i.Quantity * i.UnitPrice * (decimal)i.VatRate / 100);
+        corrective.TotalVat = corrective.Items.Sum(i => i.Quantity * i.UnitPrice * i.VatRate / 100);
         corrective.TotalWithVat = corrective.TotalWithoutVat + corrective.TotalVat;
 
         // The corrective invoice is only passed to the editor; nothing is saved in this method.
@@ -414,7 +414,7 @@ public partial class InvoicesPage : Page
     /// A null invoice opens the dialog for a new invoice; the page reloads only when the dialog
     /// returns true, so cancelling leaves the grid unchanged.
     /// </summary>
-    private void OpenEditor(FinSuite.App.Data.Models.Invoice? invoice)
+    private void OpenEditor(Invoice? invoice)
     {
         var dlg = new InvoiceDialog(_companyId, invoice) { Owner = Window.GetWindow(this) };
         if (dlg.ShowDialog() == true) Refresh();

@@ -27,7 +27,7 @@ public partial class SettingsPage : System.Windows.Controls.Page
     /// after a save it holds the Id returned by SaveCompany, so later saves and media file names
     /// refer to the same record.
     /// </summary>
-    private FinSuite.App.Data.Models.Company? _company;
+    private Company? _company;
 
     // Bindingy do XAML (x:Name)
     // TextBox CompanyName, Ico, Dic, Email, Phone, Website, Street, Zip, City
@@ -49,7 +49,7 @@ public partial class SettingsPage : System.Windows.Controls.Page
         var companies = Database.Instance.GetCompanies();
         // Only the first stored company is ever edited. When none is stored, a fresh object is
         // used whose due days default to 14, the same fallback Save_Click applies.
-        _company = companies.Count > 0 ? companies[0] : new FinSuite.App.Data.Models.Company { DefaultDueDays = 14 };
+        _company = companies.Count > 0 ? companies[0] : new Company { DefaultDueDays = 14 };
         PopulateFields();
     }
 
@@ -145,7 +145,7 @@ public partial class SettingsPage : System.Windows.Controls.Page
             dueDays = 14;
 
         // Uvedeme do modelu
-        if (_company == null) _company = new FinSuite.App.Data.Models.Company();
+        if (_company == null) _company = new Company();
 
         // The existing object is updated in place, so its Id and the LogoPath and StampPath set by
         // the media handlers survive this save.
